@@ -56,7 +56,7 @@ internal static class Ffmpeg
         }
         catch (Exception exception)
         {
-            Ralrorex.Shared.Log.Warn("Asking " + ffmpeg + " for its encoders failed", exception);
+            Rigel.Shared.Log.Warn("Asking " + ffmpeg + " for its encoders failed", exception);
         }
         lock (X264) X264[ffmpeg] = has;
         return has;
@@ -75,7 +75,7 @@ internal static class Ffmpeg
     public static async Task DownloadAsync(IProgress<(long Read, long Total)>? progress, CancellationToken ct)
     {
         var folder = Path.GetDirectoryName(OwnPath)!;
-        var zip = await Ralrorex.Shared.Models.ModelDownload.DownloadAsync(DownloadUrl, folder, progress, ct)
+        var zip = await Rigel.Shared.Models.ModelDownload.DownloadAsync(DownloadUrl, folder, progress, ct)
             .ConfigureAwait(false);
         try
         {
@@ -93,6 +93,6 @@ internal static class Ffmpeg
         {
             File.Delete(zip);
         }
-        Ralrorex.Shared.Log.Info("FFmpeg installed: " + OwnPath);
+        Rigel.Shared.Log.Info("FFmpeg installed: " + OwnPath);
     }
 }

@@ -1,4 +1,4 @@
-using Ralrorex.Shared;
+using Rigel.Shared;
 using System.Text.Json.Serialization;
 
 namespace MeltaTix.Core.Online;

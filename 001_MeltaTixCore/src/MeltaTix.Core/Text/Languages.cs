@@ -24,7 +24,7 @@ public static class CloudVoices
     public const string DefaultElevenLabsVoice = "JBFqnCBsd6RMkjVDRZzb";
 
     /// <summary>The models offered by the ElevenLabs selector: id and description.</summary>
-    public static IReadOnlyList<(string, string)> ElevenLabsModels { get; } =
+    public static IReadOnlyList<(string Id, string Name)> ElevenLabsModels { get; } =
     [
         ("eleven_multilingual_v2", "Multilingual v2 — most natural, Arabic and German"),
         ("eleven_v3", "v3 — most expressive (emotions, pauses)"),
@@ -32,7 +32,7 @@ public static class CloudVoices
     ];
 
     /// <summary>The models offered by the OpenAI selector: id and description.</summary>
-    public static IReadOnlyList<(string, string)> OpenAiModels { get; } =
+    public static IReadOnlyList<(string Id, string Name)> OpenAiModels { get; } =
     [
         ("gpt-4o-mini-tts", "gpt-4o-mini-tts — natural, follows a speaking style"),
         ("tts-1-hd", "tts-1-hd — high quality"),

@@ -67,7 +67,7 @@ internal sealed class FfmpegRecorder : IRecorder
         }
 
         var arguments = FfmpegCommand.Build(_area.X, _area.Y, _area.Width, _area.Height, _fps, _cursor, soundPipe, Ffmpeg.HasX264(_ffmpeg), _path);
-        Ralrorex.Shared.Log.Info("Recording (FFmpeg): " + _ffmpeg + " " + arguments);
+        Rigel.Shared.Log.Info("Recording (FFmpeg): " + _ffmpeg + " " + arguments);
 
         var process = new Process
         {
@@ -95,7 +95,7 @@ internal sealed class FfmpegRecorder : IRecorder
             if (!_stopping && _running)
             {
                 _running = false;
-                Ralrorex.Shared.Log.Error(
+                Rigel.Shared.Log.Error(
                     "FFmpeg stopped by itself (exit code " + SafeExitCode(process) + "): " + Messages(), null);
                 Fail("FFmpeg stopped: " + Messages());
             }
@@ -156,7 +156,7 @@ internal sealed class FfmpegRecorder : IRecorder
                 process.StandardInput.Flush();
             }
         }
-        catch (Exception exception) { Ralrorex.Shared.Log.Warn("Recording: asking FFmpeg to finish failed", exception); }
+        catch (Exception exception) { Rigel.Shared.Log.Warn("Recording: asking FFmpeg to finish failed", exception); }
 
         _soundThread?.Join(3000);
         ClosePipe();
@@ -164,7 +164,7 @@ internal sealed class FfmpegRecorder : IRecorder
 
         if (!process.WaitForExit(30_000))
         {
-            Ralrorex.Shared.Log.Error("FFmpeg did not finish in 30 s; stopping it", null);
+            Rigel.Shared.Log.Error("FFmpeg did not finish in 30 s; stopping it", null);
             Abort();
             throw new InvalidOperationException("FFmpeg did not finish the file in time.");
         }
@@ -173,7 +173,7 @@ internal sealed class FfmpegRecorder : IRecorder
 
         var exitCode = SafeExitCode(process);
         var size = File.Exists(_path) ? new FileInfo(_path).Length : 0;
-        Ralrorex.Shared.Log.Info(
+        Rigel.Shared.Log.Info(
             $"Recording finished (FFmpeg): exit code {exitCode}, {size / 1024} KB, {_soundFrames / 48000.0:0.0} s of sound, {_clock.Elapsed:mm\\:ss} → {_path}");
         if (size < 1024) throw new InvalidOperationException("FFmpeg saved no video: " + Messages());
     }
@@ -207,17 +207,17 @@ internal sealed class FfmpegRecorder : IRecorder
         }
         catch (Exception exception) when (_stopping || !_running)
         {
-            Ralrorex.Shared.Log.Info("Recording: the sound pipe closed (" + exception.Message + ")");
+            Rigel.Shared.Log.Info("Recording: the sound pipe closed (" + exception.Message + ")");
         }
         catch (Exception exception)
         {
-            Ralrorex.Shared.Log.Error("Recording: sending the sound to FFmpeg failed", exception);
+            Rigel.Shared.Log.Error("Recording: sending the sound to FFmpeg failed", exception);
         }
     }
 
     private void ClosePipe()
     {
-        try { _pipe?.Dispose(); } catch (Exception exception) { Ralrorex.Shared.Log.Warn("Recording: closing the sound pipe failed", exception); }
+        try { _pipe?.Dispose(); } catch (Exception exception) { Rigel.Shared.Log.Warn("Recording: closing the sound pipe failed", exception); }
         _pipe = null;
     }
 

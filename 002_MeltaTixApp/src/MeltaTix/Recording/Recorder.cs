@@ -1,7 +1,7 @@
 using System.IO;
 using MeltaTix.App.Services;
 using MeltaTix.Core.Recording;
-using Ralrorex.Shared;
+using Rigel.Shared;
 
 namespace MeltaTix.App.Recording;
 

@@ -1,7 +1,7 @@
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using MeltaTix.Core.Recording;
-using Ralrorex.Shared;
+using Rigel.Shared;
 
 namespace MeltaTix.App.Recording;
 

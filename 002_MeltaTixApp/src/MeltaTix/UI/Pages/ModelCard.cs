@@ -1,4 +1,4 @@
-using Ralrorex.Shared;
+using Rigel.Shared;
 
 using MeltaTix.App.Services;
 using MeltaTix.Core.Models;

@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 
-using Ralrorex.Shared;
-using Ralrorex.Shared.Models;
+using Rigel.Shared;
+using Rigel.Shared.Models;
 
 using MeltaTix.App.Services;
 using MeltaTix.App.UI.Controls;
@@ -30,7 +30,7 @@ public partial class ModelLibraryPage : IRefreshable
     /// <inheritdoc />
     public void Refresh()
     {
-        var models = RalrorexModels.Library().All();
+        var models = RigelModels.Library().All();
         this.CountText.Text = models.Count == 1 ? "1 model" : $"{models.Count} models";
         this.ModelList.ItemsSource = models.Select(m => new Item(m, UsedBy(m))).ToList();
     }
@@ -81,7 +81,7 @@ public partial class ModelLibraryPage : IRefreshable
 
         try
         {
-            var added = RalrorexModels.Library().Add(
+            var added = RigelModels.Library().Add(
                 path,
                 kind,
                 name,
@@ -132,7 +132,7 @@ public partial class ModelLibraryPage : IRefreshable
             }
         }
 
-        var library = RalrorexModels.Library();
+        var library = RigelModels.Library();
         var folder = Path.Combine(library.CustomDir,
             Path.GetFileNameWithoutExtension(ModelDownload.FileName(url)));
 
@@ -201,7 +201,7 @@ public partial class ModelLibraryPage : IRefreshable
             return;
         }
 
-        RalrorexModels.Library().Remove(model);
+        RigelModels.Library().Remove(model);
     }
 
     private void OnShow(object sender, System.Windows.RoutedEventArgs e)

@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 
-using Ralrorex.Shared;
-using Ralrorex.Shared.Models;
+using Rigel.Shared;
+using Rigel.Shared.Models;
 
 using MeltaTix.App.Services;
 using MeltaTix.App.UI.Controls;
@@ -137,7 +137,7 @@ public partial class ModelsPage : IRefreshable
 
         AppHost.Current.Settings.Vision.ModelPath = model.FileName;
         AppHost.Current.Settings.Vision.ProjectorPath = projector.FileName;
-        RalrorexModels.Remember(model.FileName, LibraryModelKind.Vision, projector.FileName);
+        RigelModels.Remember(model.FileName, LibraryModelKind.Vision, projector.FileName);
         this.Refresh();
     }
 }

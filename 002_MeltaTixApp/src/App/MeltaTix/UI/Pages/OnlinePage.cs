@@ -126,7 +126,7 @@ public partial class OnlinePage : UserControl, IRefreshable
 		};
 		connection.Children.Add(url);
 		var kind = new ComboBox { Width = 170, Margin = new Thickness(8, 0, 0, 0), ToolTip = "Which API the provider speaks" };
-		kind.Items.Add(new ComboBoxItem { Content = "OpenAI-compatible", Tag = OnlineApiKind.Compatible });
+		kind.Items.Add(new ComboBoxItem { Content = "OpenAI-compatible", Tag = OnlineApiKind.OpenAi });
 		kind.Items.Add(new ComboBoxItem { Content = "Anthropic", Tag = OnlineApiKind.Anthropic });
 		kind.SelectedIndex = provider.Kind == OnlineApiKind.Anthropic ? 1 : 0;
 		kind.SelectionChanged += (_, _) =>
@@ -216,7 +216,7 @@ public partial class OnlinePage : UserControl, IRefreshable
 			}
 			catch (Exception exception)
 			{
-				Ralrorex.Shared.Log.Warn("Loading the models of " + provider.Name + " failed", exception);
+				Rigel.Shared.Log.Warn("Loading the models of " + provider.Name + " failed", exception);
 				status.Text = "Could not load the list: " + exception.Message;
 			}
 			finally

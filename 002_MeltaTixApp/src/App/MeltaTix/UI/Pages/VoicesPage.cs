@@ -347,7 +347,7 @@ public partial class VoicesPage : UserControl, IRefreshable
         }
         catch (Exception f)
         {
-            Ralrorex.Shared.Log.Error("Natural voice download failed", f);
+            Rigel.Shared.Log.Error("Natural voice download failed", f);
             NaturalStatus.Text = "The download failed: " + f.Message;
         }
         finally
