@@ -58,7 +58,7 @@ public partial class RecordPage : UserControl, IRefreshable
     {
         if (Recorder.IsRecording)
         {
-            await Recorder.StopRecordingAsync(save: true);
+            await Recorder.StopRecordingAsync(notify: true);
             return;
         }
 
@@ -112,7 +112,7 @@ public partial class RecordPage : UserControl, IRefreshable
         try
         {
             var progress = new Progress<(long Done, long Total)>(p => FfmpegProgress.Value = p.Total > 0 ? (double)p.Done / p.Total : 0);
-            await Task.Run(() => Ffmpeg.DownloadAsync(progress));
+            await Task.Run(() => Ffmpeg.DownloadAsync(progress, CancellationToken.None));
             if (AppHost.Current.Settings.Recording.RecordEngine == "windows")
             {
                 // Now that FFmpeg is available, let the engine be chosen automatically.
