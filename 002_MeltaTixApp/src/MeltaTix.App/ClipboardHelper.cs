@@ -48,7 +48,7 @@ internal static class ClipboardHelper
                 data.SetImage(image);
                 if (png is not null)
                 {
-                    data.SetData("PNG", new MemoryStream(png), convert: false);
+                    data.SetData("PNG", new MemoryStream(png), autoConvert: false);
                 }
                 Clipboard.SetDataObject(data, copy: true);
                 return true;

@@ -24,13 +24,12 @@ internal sealed class CloudSpeaker : IDisposable
         var cts = new CancellationTokenSource();
         _cts = cts;
 
-        var buffer = new BufferedWaveProvider(new WaveFormat(24000, 16, 1))
+        var buffer = new BufferedWaveProvider(new WaveFormat(24000, 16, 1), TimeSpan.FromMinutes(30))
         {
-            BufferDuration = TimeSpan.FromMinutes(30),
             DiscardOnBufferOverflow = false,
             ReadFully = true
         };
-        var output = new WaveOutEvent { DesiredLatency = 200 };
+        var output = new WaveOutEvent { BufferMilliseconds = 100 };
         output.Init(buffer);
         _output = output;
         var started = false;

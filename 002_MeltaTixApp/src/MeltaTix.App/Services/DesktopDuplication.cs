@@ -5,6 +5,8 @@ using Rigel.Shared;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
+using ResultCode = Vortice.DXGI.ResultCode;
 
 namespace MeltaTix.App.Services;
 

@@ -67,7 +67,7 @@ internal sealed class RecordingSound : IDisposable
             var device = create();
             var format = device.WaveFormat;
             bool isFloat = format.Encoding == WaveFormatEncoding.IeeeFloat ||
-                           (format is WaveFormatExtensible ex && ex.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT);
+                           (format is WaveFormatExtensible ex && ex.SubFormat == AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT);
             var source = new SoundSource(format.SampleRate, format.Channels);
             int bits = format.BitsPerSample;
             device.DataAvailable += (_, e) =>

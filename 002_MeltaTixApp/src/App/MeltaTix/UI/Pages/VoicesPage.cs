@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MeltaTix.App.Services;
 using MeltaTix.Core.Text;
+using MeltaTix.Engines;
 
 namespace MeltaTix.App.UI.Pages;
 

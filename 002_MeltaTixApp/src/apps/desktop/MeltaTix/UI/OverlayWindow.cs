@@ -12,6 +12,7 @@ using MeltaTix.Core.Jobs;
 using MeltaTix.Core.Text;
 using Color = System.Windows.Media.Color;
 using Geometry = MeltaTix.Core.Imaging.Geometry;
+using Path = System.Windows.Shapes.Path;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 
