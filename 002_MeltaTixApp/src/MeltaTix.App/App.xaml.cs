@@ -101,6 +101,7 @@ public partial class App : Application
         try
         {
             Hotkey.Dispose();
+            await Recorder.StopRecordingAsync(); // a running recording is saved, not lost
             _tray?.Dispose();
             ((MainWindow)MainWindow).AllowClose = true;
             await AppHost.Current!.DisposeAsync();

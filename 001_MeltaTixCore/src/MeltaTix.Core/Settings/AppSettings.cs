@@ -87,7 +87,7 @@ public sealed class VisionSettings : ObservableObject
     private string _modelPath = string.Empty;
     private string _projectorPath = string.Empty;
     private string _onlineModel = string.Empty;
-    private string _promptStyle = string.Empty;
+    private string _promptStyle = "detailed"; // the built-in prompts' first style
     private TextEngine _textEngine;
 
     public bool UseGpu { get => _useGpu; set => Set(ref _useGpu, value); }

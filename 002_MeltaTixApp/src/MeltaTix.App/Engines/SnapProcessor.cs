@@ -48,15 +48,19 @@ internal sealed class SnapProcessor(AppHost host, Dispatcher ui)
         }, job.ImagePng);
         await ShowAsync(job, copy: true);
 
-        // Read aloud speaks once the text is on the card, so it can be stopped there.
+        // Read aloud speaks once the text is on the card, so it can be stopped there; the queue
+        // does not wait for the speech.
         if (job.Action == SnapAction.ReadText && job.Status == JobStatus.Succeeded && job.Result.Length > 0)
+            _ = ReadAloudAsync(job);
+    }
+
+    private async Task ReadAloudAsync(SnapJob job)
+    {
+        var warning = await ui.InvokeAsync(() => host.Speech.SpeakAsync(job.Result)).Task.Unwrap();
+        if (warning is not null)
         {
-            var warning = await ui.InvokeAsync(() => host.Speech.SpeakAsync(job.Result)).Task.Unwrap();
-            if (warning is not null)
-            {
-                job.Warning = warning;
-                await ShowAsync(job, copy: false);
-            }
+            job.Warning = warning;
+            await ShowAsync(job, copy: false);
         }
     }
 
