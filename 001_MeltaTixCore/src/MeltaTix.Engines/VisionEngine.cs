@@ -112,11 +112,15 @@ public sealed class VisionEngine(VisionSettings settings) : IDisposable
         var inference = new InferenceParams
         {
             MaxTokens = 2048,
+            // The executor turns the end-of-turn token into a newline and writes on, unless that token is an
+            // antiprompt: then it is fed back, and generation stops on it without adding its text.
+            AntiPrompts = _weights.Vocab.LLamaTokenToString(_weights.Vocab.EOS, true) is { Length: > 0 } end ? [end] : [],
             SamplingPipeline = new DefaultSamplingPipeline { Temperature = 0.2f },
         };
         var answer = new StringBuilder();
         await foreach (var piece in executor.InferAsync(text, inference, ct).ConfigureAwait(false))
             answer.Append(piece);
+        ct.ThrowIfCancellationRequested();
         return OnlineProtocol.StripThinking(answer.ToString()).Trim();
     }
 

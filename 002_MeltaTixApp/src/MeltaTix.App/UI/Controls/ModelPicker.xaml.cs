@@ -60,7 +60,7 @@ public partial class ModelPicker : UserControl
     private sealed class Row(LibraryModel model, string? active)
     {
         public LibraryModel Model { get; } = model;
-        public bool IsActive => active is not null
+        public bool IsActive => !string.IsNullOrEmpty(active)
                                 && string.Equals(Path.GetFullPath(active), model.Path, StringComparison.OrdinalIgnoreCase);
         public bool CanUse => !IsActive;
         public string Action => IsActive ? "In use" : "Use";
