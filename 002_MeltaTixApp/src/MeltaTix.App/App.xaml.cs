@@ -91,6 +91,7 @@ public partial class App : Application
     {
         var window = (MainWindow)MainWindow;
         window.Navigate(page);
+        if (window.PageHost.Content is IRefreshable shown) shown.Refresh(); // also when that page was already selected
         window.Show();
         if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
         window.Activate();

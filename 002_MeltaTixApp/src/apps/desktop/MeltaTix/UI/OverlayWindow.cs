@@ -511,6 +511,7 @@ public partial class OverlayWindow : Window
     private (byte[] png, System.Drawing.Rectangle rect)? Render()
     {
         CommitText();
+        Ink.UpdateLayout(); // a text block committed just now is measured and arranged, or it renders empty
         var rect = ToPhysical(_selection);
         rect.Intersect(new System.Drawing.Rectangle(0, 0, _shot.Bounds.Width, _shot.Bounds.Height));
         if (rect.Width <= 0 || rect.Height <= 0) return null;
