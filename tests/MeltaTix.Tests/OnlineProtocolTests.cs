@@ -1,5 +1,7 @@
 using System.Net;
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using MeltaTix.Core.Models;
 using MeltaTix.Core.Online;
 
 namespace MeltaTix.Tests;
@@ -67,6 +69,23 @@ public class OnlineProtocolTests
 
         Assert.Equal("answer", OnlineProtocol.StripThinking("<think>plan</think>\n answer"));
         Assert.Equal("", OnlineProtocol.StripThinking("<think>ran out of tokens"));
+    }
+
+    [Fact]
+    public void ChatModelsTakeTheOpenAiShape()
+    {
+        var request = new ChatRequest { Model = "gpt", Messages = [new RequestMessage { Content = [
+            new TextRequestMessagePart { Text = "what is this?" },
+            new ImageRequestMessagePart { ImageUrl = new ImageUrl { Url = "data:image/png;base64,AQID" } }] }] };
+
+        var parts = JsonNode.Parse(JsonSerializer.Serialize(request))!["messages"]![0]!["content"]!.AsArray();
+        Assert.Equal("text", (string?)parts[0]!["type"]);
+        Assert.Equal("what is this?", (string?)parts[0]!["text"]);
+        Assert.Equal("image_url", (string?)parts[1]!["type"]);
+        Assert.Equal("data:image/png;base64,AQID", (string?)parts[1]!["image_url"]!["url"]);
+
+        var response = JsonSerializer.Deserialize<ChatResponse>("""{"choices":[{"index":0,"message":{"role":"assistant","content":"Hello"},"finish_reason":"stop"}]}""");
+        Assert.Equal("Hello", response!.Choices![0].Message!.Content);
     }
 
     [Fact]

@@ -5,11 +5,13 @@ using System.Text.Json.Serialization;
 
 // --- Request ---
 
+[JsonDerivedType(typeof(TextRequestMessagePart))]
+[JsonDerivedType(typeof(ImageRequestMessagePart))]
 public class RequestMessagePart
 {
     protected string? type = null;
 
-    [JsonIgnore]
+    [JsonPropertyName("type")]
     public string? Type => type;
 }
 
@@ -73,7 +75,7 @@ public class ChatRequest
 public class ChatChoice
 {
     [JsonPropertyName("message")]
-    public RequestMessage? Message { get; set; }
+    public DeltaContent? Message { get; set; }
 
     [JsonPropertyName("delta")]
     public DeltaContent? Delta { get; set; }
