@@ -175,7 +175,7 @@ internal sealed class FfmpegRecorder : IRecorder
         var exitCode = SafeExitCode(process);
         var size = File.Exists(_path) ? new FileInfo(_path).Length : 0;
         Rigel.Shared.Log.Info(
-            $"Recording finished (FFmpeg): exit code {exitCode}, {size / 1024} KB, {_soundFrames / 48000.0:0.0} s of sound, {_clock.Elapsed:mm\\:ss} → {_path}");
+            $"Recording finished (FFmpeg): exit code {exitCode}, {size / 1024} KB, {_soundFrames / (double)SoundSource.Rate:0.0} s of sound, {_clock.Elapsed:mm\\:ss} → {_path}");
         if (size < 1024) throw new InvalidOperationException("FFmpeg saved no video: " + Messages());
     }
 
@@ -198,8 +198,8 @@ internal sealed class FfmpegRecorder : IRecorder
             while (_running && _pipe is { IsConnected: true } pipe)
             {
                 Thread.Sleep(40);
-                var due = (long)(_clock.Elapsed.TotalSeconds * 48000);
-                var missing = (int)Math.Min(48_000, due - _soundFrames);
+                var due = (long)(_clock.Elapsed.TotalSeconds * SoundSource.Rate);
+                var missing = (int)Math.Min(SoundSource.Rate, due - _soundFrames);
                 if (missing <= 0) continue;
                 var pcm = _sound!.Take(missing);
                 pipe.Write(pcm, 0, pcm.Length);

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
+using MeltaTix.Core.Recording;
 using Rigel.Shared;
 using Windows.Media.Core;
 using Windows.Media.MediaProperties;
@@ -55,7 +56,7 @@ internal sealed class ScreenRecorder : IRecorder
     public event Action<string>? Failed;
 
     /// <summary>The sound frames (48 kHz) that go with one video frame.</summary>
-    private int BlockFrames => 48000 / _fps;
+    private int BlockFrames => SoundSource.Rate / _fps;
 
     public void Start()
     {
@@ -64,7 +65,7 @@ internal sealed class ScreenRecorder : IRecorder
             MediaEncodingSubtypes.Bgra8, (uint)_area.Width, (uint)_area.Height));
         var withSound = _sound is { HasDevices: true };
         var source = withSound
-            ? new MediaStreamSource(video, new AudioStreamDescriptor(AudioEncodingProperties.CreatePcm(48000, 2, 16)))
+            ? new MediaStreamSource(video, new AudioStreamDescriptor(AudioEncodingProperties.CreatePcm(SoundSource.Rate, 2, 16)))
             : new MediaStreamSource(video);
         source.BufferTime = TimeSpan.Zero;
         source.CanSeek = false;
@@ -76,7 +77,7 @@ internal sealed class ScreenRecorder : IRecorder
         profile.Video.FrameRate.Numerator = (uint)_fps;
         profile.Video.FrameRate.Denominator = 1;
         profile.Video.Bitrate = (uint)Math.Clamp((long)_area.Width * _area.Height * _fps / 8, 2_000_000, 24_000_000);
-        profile.Audio = withSound ? AudioEncodingProperties.CreateAac(48000, 2, 192000) : null;
+        profile.Audio = withSound ? AudioEncodingProperties.CreateAac(SoundSource.Rate, 2, 192000) : null;
 
         _output = FileRandomAccessStream.OpenAsync(_path, FileAccessMode.ReadWrite, StorageOpenOptions.None, FileOpenDisposition.CreateAlways)
             .AsTask().GetAwaiter().GetResult();
@@ -150,8 +151,8 @@ internal sealed class ScreenRecorder : IRecorder
             else
             {
                 // One frame's worth of sound, taken once it has been captured.
-                var start = TimeSpan.FromSeconds((double)_audioBlocks * BlockFrames / 48000);
-                var duration = TimeSpan.FromSeconds((double)BlockFrames / 48000);
+                var start = TimeSpan.FromSeconds((double)_audioBlocks * BlockFrames / SoundSource.Rate);
+                var duration = TimeSpan.FromSeconds((double)BlockFrames / SoundSource.Rate);
                 var ready = start + duration;
                 if (ready > _clock.Elapsed) await Task.Delay(ready - _clock.Elapsed);
                 if (_stopping) return;

@@ -24,7 +24,7 @@ internal sealed class CloudSpeaker : IDisposable
         var cts = new CancellationTokenSource();
         _cts = cts;
 
-        var buffer = new BufferedWaveProvider(new WaveFormat(24000, 16, 1), TimeSpan.FromMinutes(30))
+        var buffer = new BufferedWaveProvider(new WaveFormat(CloudVoices.SampleRate, 16, 1), TimeSpan.FromMinutes(30))
         {
             DiscardOnBufferOverflow = false,
             ReadFully = true

@@ -18,7 +18,7 @@ public static class FfmpegCommand
             "-video_size", I(width & ~1) + "x" + I(height & ~1), "-i", "desktop"
         };
         if (soundPipe != null)
-            args.AddRange(["-thread_queue_size", "1024", "-f", "s16le", "-ar", "48000",
+            args.AddRange(["-thread_queue_size", "1024", "-f", "s16le", "-ar", I(SoundSource.Rate),
                 "-ac", "2", "-i", Quote(soundPipe)]);
         args.AddRange(["-map", "0:v"]);
         if (soundPipe != null) args.AddRange(["-map", "1:a"]);
