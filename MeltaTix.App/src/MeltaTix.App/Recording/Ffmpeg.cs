@@ -79,7 +79,7 @@ internal static class Ffmpeg
             .ConfigureAwait(false);
         try
         {
-            using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+            using var archive = ZipFile.OpenRead(zip);
             var exe = archive.Entries.FirstOrDefault(
                 e => e.FullName.EndsWith("/bin/ffmpeg.exe", StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidDataException("The download has no ffmpeg.exe.");

@@ -187,15 +187,13 @@ internal static class Recorder
 
     internal static async Task<RecordingResult?> TestRecordingAsync()
     {
-        var dir = AppHost.Current.Paths.Root;
-        var path = System.IO.Path.Combine(dir, "test-recording.mp4");
+        var path = System.IO.Path.Combine(AppHost.Current.Paths.Root, "test-recording.mp4");
         File.Delete(path);
         var error = await StartRecordingAsync(ScreenUnderMouse(), false, path);
         if (error != null)
             return new RecordingResult(path, ChooseEngine().engine, TimeSpan.Zero, null, error);
         await Task.Delay(3000);
-        var result = (await StopRecordingAsync(false))
+        return (await StopRecordingAsync(false))
             ?? new RecordingResult(path, "?", TimeSpan.Zero, null, "The recording stopped by itself.");
-        return result;
     }
 }

@@ -22,8 +22,7 @@ public partial class RecordingFrame : Window
             ScreenWindows.HideFromCapture(this);
             var scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
             int border = (int)Math.Ceiling(3 * scale); // the 3 px border, in real pixels
-            int gap = Gap;
-            ScreenWindows.Place(this, System.Drawing.Rectangle.Inflate(area, border + gap, border + gap), exact: true);
+            ScreenWindows.Place(this, System.Drawing.Rectangle.Inflate(area, border + Gap, border + Gap), exact: true);
         };
     }
 }

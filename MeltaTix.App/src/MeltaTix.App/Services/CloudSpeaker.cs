@@ -68,12 +68,9 @@ internal sealed class CloudSpeaker : IDisposable
                     byte[] samples = chunk.AsSpan(0, read).ToArray();
                     if (held >= 0)
                     {
-                        byte first = (byte)held;
                         var joined = new byte[1 + samples.Length];
-                        int at = 0;
-                        joined[at++] = first;
-                        new ReadOnlySpan<byte>(samples).CopyTo(joined.AsSpan(at, samples.Length));
-                        at += samples.Length;
+                        joined[0] = (byte)held;
+                        samples.CopyTo(joined.AsSpan(1));
                         samples = joined;
                         held = -1;
                     }

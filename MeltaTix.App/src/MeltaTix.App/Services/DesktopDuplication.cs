@@ -25,7 +25,7 @@ internal static class DesktopDuplication
             {
                 using (adapter)
                 {
-                    for (uint o = 0; ((IDXGIAdapter)adapter).EnumOutputs(o, out var output).Success; o++)
+                    for (uint o = 0; adapter.EnumOutputs(o, out var output).Success; o++)
                     {
                         using (output)
                         {

@@ -399,7 +399,7 @@ public partial class OverlayWindow : Window
     private static StreamGeometry ArrowGeometry(Point from, Point to, double thickness)
     {
         var head = Math.Max(12, thickness * 4);
-        var (left, right) = MeltaTix.Core.Imaging.Geometry.ArrowHead(
+        var (left, right) = Geometry.ArrowHead(
             from.X, from.Y, to.X, to.Y, head, 28);
         var geometry = new StreamGeometry();
         using (var g = geometry.Open())

@@ -235,7 +235,7 @@ public partial class OnlinePage : UserControl, IRefreshable
 		testRow.Children.Add(testText);
 		panel.Children.Add(testRow);
 
-		var card = new Border
+		return new Border
 		{
 			Style = Res<Style>("Card"),
 			Child = panel,
@@ -243,7 +243,6 @@ public partial class OnlinePage : UserControl, IRefreshable
 			// easy to scan.
 			Opacity = provider.Enabled && OnlineAi.Settings.Enabled ? 1 : 0.6,
 		};
-		return card;
 	}
 
 	/// <summary>One model: its name plus a small ✕.</summary>

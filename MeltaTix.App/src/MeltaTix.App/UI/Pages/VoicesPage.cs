@@ -83,7 +83,7 @@ public partial class VoicesPage : UserControl, IRefreshable
 
         var voices = eleven
             ? _elevenVoices ?? []
-            : (IReadOnlyList<CloudVoice>)CloudVoices.OpenAiVoices;
+            : CloudVoices.OpenAiVoices;
         var items = voices.Select(v => new Choice(
             v.Id, v.Name + (v.Description.Length > 0 ? " — " + v.Description : string.Empty)))
             .ToList();
