@@ -113,10 +113,10 @@ internal sealed class CaptureController(AppHost host)
 
             if (output == OverlayOutput.Copy)
             {
-                var left = ClipboardHelper.TrySetImage(ImageTools.Decode(png), png);
-                Notice?.Invoke(left ? "Image copied" : "Could not copy the image",
-                               left ? "Paste it anywhere with Ctrl + V." : "Another app is holding the clipboard.",
-                               null, !left);
+                var copied = ClipboardHelper.TrySetImage(ImageTools.Decode(png), png);
+                Notice?.Invoke(copied ? "Image copied" : "Could not copy the image",
+                               copied ? "Paste it anywhere with Ctrl + V." : "Another app is holding the clipboard.",
+                               null, !copied);
                 return;
             }
 

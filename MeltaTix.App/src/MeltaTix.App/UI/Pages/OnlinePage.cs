@@ -181,15 +181,15 @@ public partial class OnlinePage : UserControl, IRefreshable
 		var add = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
 		var load = new Button { Content = "Load the provider's models", Style = Res<Style>("PlainButton"), Margin = new Thickness(0, 0, 8, 6) };
 		var manual = new TextBox { Width = 230, Margin = new Thickness(0, 0, 6, 6), VerticalAlignment = VerticalAlignment.Center, ToolTip = "A model name, e.g. gpt-4.1-mini or gemini-2.5-flash" };
-		var add2 = new Button { Content = "Add by name", Style = Res<Style>("PlainButton"), Margin = new Thickness(0, 0, 8, 6) };
-		add2.Click += (_, _) =>
+		var addByName = new Button { Content = "Add by name", Style = Res<Style>("PlainButton"), Margin = new Thickness(0, 0, 8, 6) };
+		addByName.Click += (_, _) =>
 		{
 			AddModel(provider, manual.Text);
 			Refresh();
 		};
 		add.Children.Add(load);
 		add.Children.Add(manual);
-		add.Children.Add(add2);
+		add.Children.Add(addByName);
 		panel.Children.Add(add);
 
 		var status = new TextBlock { Style = Res<Style>("Hint"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
@@ -264,14 +264,14 @@ public partial class OnlinePage : UserControl, IRefreshable
 			OnlineAi.Touch();
 		};
 		content.Children.Add(vision);
-		var x = new Button { Content = "✕", Style = Res<Style>("PlainButton"), Padding = new Thickness(6, 0, 6, 0), Margin = new Thickness(6, 0, 0, 0), ToolTip = "Do not use this model" };
-		x.Click += (_, _) =>
+		var remove = new Button { Content = "✕", Style = Res<Style>("PlainButton"), Padding = new Thickness(6, 0, 6, 0), Margin = new Thickness(6, 0, 0, 0), ToolTip = "Do not use this model" };
+		remove.Click += (_, _) =>
 		{
 			provider.Models.Remove(model);
 			OnlineAi.Touch();
 			Refresh();
 		};
-		content.Children.Add(x);
+		content.Children.Add(remove);
 		return new Border { Style = Res<Style>("Chip"), Child = content, Margin = new Thickness(0, 0, 8, 8) };
 	}
 

@@ -174,9 +174,9 @@ public partial class VoicesPage : UserControl, IRefreshable
             CloudStatus.Text = $"✓ {_elevenVoices.Count} voices. Add more (also Arabic voices) in"
                 + " ElevenLabs' Voice Library, then load again.";
         }
-        catch (Exception f) when (f is HttpRequestException or TaskCanceledException)
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException)
         {
-            CloudStatus.Text = "Could not load the voices: " + f.Message;
+            CloudStatus.Text = "Could not load the voices: " + error.Message;
         }
     }
 
@@ -346,10 +346,10 @@ public partial class VoicesPage : UserControl, IRefreshable
             await Task.Run(() => work(progress, CancellationToken.None));
             NaturalStatus.Text = "Done.";
         }
-        catch (Exception f)
+        catch (Exception error)
         {
-            Rigel.Shared.Log.Error("Natural voice download failed", f);
-            NaturalStatus.Text = "The download failed: " + f.Message;
+            Rigel.Shared.Log.Error("Natural voice download failed", error);
+            NaturalStatus.Text = "The download failed: " + error.Message;
         }
         finally
         {
