@@ -54,6 +54,8 @@ public class OnlineProtocolTests
         Assert.Equal("AQID", (string?)last[0]!["source"]!["data"]);
         Assert.Equal("one", (string?)last[1]!["text"]);
         Assert.Equal("two", (string?)last[2]!["text"]);
+        Assert.Equal(0.5, (double)body["temperature"]!);
+        Assert.Null(OnlineProtocol.BuildAnthropic("claude", Prompt(new LlmMessage("user", "q")), null, false, None with { NoTemperature = true })["temperature"]);
 
         var ending = OnlineProtocol.BuildAnthropic("claude", Prompt(new LlmMessage("user", "q"), new LlmMessage("assistant", "a")), null, false);
         Assert.Equal("Continue.", (string?)ending["messages"]!.AsArray()[^1]!["content"]![0]!["text"]);

@@ -29,6 +29,8 @@ public class TextTests
     {
         Assert.Equal("en", LanguageDetector.Detect("this is the one that you want"));
         Assert.Equal("de", LanguageDetector.Detect("Grüße")); // umlauts count three
+        Assert.Equal("en", LanguageDetector.Detect("The cat. This one.")); // capitals at a sentence start count too
+        Assert.Equal("de", LanguageDetector.Detect("Das Öl"));
         Assert.Null(LanguageDetector.Detect("the und")); // a tie
         Assert.Null(LanguageDetector.Detect("hello"));
         Assert.Null(LanguageDetector.Detect(" "));

@@ -17,7 +17,8 @@ public static partial class LanguageDetector
         if (string.IsNullOrWhiteSpace(text)) return null;
 
         var deHits = GermanStopwords().Matches(text).Count
-                   + (text.Contains('ä') || text.Contains('ö') || text.Contains('ü') || text.Contains('ß') ? 3 : 0);
+                   + (text.Contains('ä', StringComparison.OrdinalIgnoreCase) || text.Contains('ö', StringComparison.OrdinalIgnoreCase)
+                      || text.Contains('ü', StringComparison.OrdinalIgnoreCase) || text.Contains('ß') ? 3 : 0);
         var enHits = EnglishStopwords().Matches(text).Count;
 
         // Require 2 hits & a meaningful winner margin to avoid false-positive on short/mixed inputs.
@@ -27,9 +28,9 @@ public static partial class LanguageDetector
         return null;
     }
 
-    [GeneratedRegex(@"(?<![\p{L}])(?:der|die|das|und|ist|nicht|ich|sie|mit|für|auf|bitte|sehr|ein|eine)(?![\p{L}])")]
+    [GeneratedRegex(@"(?<![\p{L}])(?:der|die|das|und|ist|nicht|ich|sie|mit|für|auf|bitte|sehr|ein|eine)(?![\p{L}])", RegexOptions.IgnoreCase)]
     private static partial Regex GermanStopwords();
 
-    [GeneratedRegex(@"(?<![\p{L}])(?:the|and|is|not|you|with|for|on|please|this|that|are|of)(?![\p{L}])")]
+    [GeneratedRegex(@"(?<![\p{L}])(?:the|and|is|not|you|with|for|on|please|this|that|are|of)(?![\p{L}])", RegexOptions.IgnoreCase)]
     private static partial Regex EnglishStopwords();
 }

@@ -114,9 +114,9 @@ public static partial class OnlineProtocol
             // the floor of the budget.
             ["max_tokens"] = OutputTokens(prompt, quirks ?? new OnlineQuirks(false, false, false, false)),
             ["messages"] = messages,
-            ["temperature"] = Math.Clamp(prompt.Temperature, 0.0, 1.0),
             ["stream"] = stream
         };
+        if (quirks?.NoTemperature != true) body["temperature"] = Math.Clamp(prompt.Temperature, 0.0, 1.0);
         if (system.Length > 0) body["system"] = system;
         return body;
     }
