@@ -175,7 +175,7 @@ internal sealed class FfmpegRecorder : IRecorder
         var exitCode = SafeExitCode(process);
         var size = File.Exists(_path) ? new FileInfo(_path).Length : 0;
         Rigel.Shared.Log.Info(
-            $"Recording finished (FFmpeg): exit code {exitCode}, {size / 1024} KB, {_soundFrames / (double)SoundSource.Rate:0.0} s of sound, {_clock.Elapsed:mm\\:ss} → {_path}");
+            $"Recording finished (FFmpeg): exit code {exitCode}, {size / 1024} KB, {_soundFrames / (double)SoundSource.Rate:0.0} s of sound, {_clock.Elapsed:h\\:mm\\:ss} → {_path}");
         if (size < 1024) throw new InvalidOperationException("FFmpeg saved no video: " + Messages());
     }
 

@@ -145,6 +145,13 @@ internal static class Recorder
             RecordingChanged?.Invoke();
             return null;
         }
+        catch (Exception ex) when (_recorder == null)
+        {
+            // The folder could not be made or the engine could not be set up: nothing was started.
+            Log.Error("Starting the recording failed", ex);
+            Notice?.Invoke("The recording could not start", ex.Message, null);
+            return "The recording could not start: " + ex.Message;
+        }
         finally { _starting = false; }
     }
 
@@ -162,7 +169,7 @@ internal static class Recorder
 
         // Check that the video is fine: read the length back, and a file far
         // shorter than what was recorded is reported instead of filed quietly.
-        Log.Info($"Recording check: recorded {elapsed:mm\\:ss}, file says {recorded?.ToString("mm\\:ss\\.f") ?? "unreadable"}");
+        Log.Info($"Recording check: recorded {elapsed:h\\:mm\\:ss}, file says {recorded?.ToString("h\\:mm\\:ss\\.f") ?? "unreadable"}");
         if (error == null && recorded is { } len && elapsed > TimeSpan.FromSeconds(2) && len < elapsed * 0.5)
             error = $"The saved video is only {len.TotalSeconds:0.0} s long, but {elapsed.TotalSeconds:0} s were recorded.";
 
@@ -178,7 +185,8 @@ internal static class Recorder
             return new RecordingResult(recorder.Path, recorder.Engine, elapsed, recorded, error + hint);
         }
         // What is reported is the length of the saved video, else the time recorded.
-        var clip = (recorded ?? elapsed).ToString("mm\\:ss");
+        var length = recorded ?? elapsed;
+        var clip = length.ToString(length.TotalHours >= 1 ? "h\\:mm\\:ss" : "mm\\:ss");
         if (notify) Notice?.Invoke("Recording saved",
             $"{System.IO.Path.GetFileName(recorder.Path)} ({clip})" +
             (recorder.Problem != null ? " — " + recorder.Problem : string.Empty), recorder.Path);

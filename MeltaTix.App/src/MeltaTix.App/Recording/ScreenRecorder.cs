@@ -117,7 +117,7 @@ internal sealed class ScreenRecorder : IRecorder
             _output = null;
         }
         var size = File.Exists(_path) ? new FileInfo(_path).Length : 0;
-        Log.Info($"Recording finished (Windows): {size / 1024} KB, {_videoFrames} frames, {_clock.Elapsed:mm\\:ss} → {_path}");
+        Log.Info($"Recording finished (Windows): {size / 1024} KB, {_videoFrames} frames, {_clock.Elapsed:h\\:mm\\:ss} → {_path}");
         if (size < 1024) throw new InvalidOperationException("Windows' encoder saved no video.");
     }
 

@@ -129,7 +129,12 @@ internal sealed class CaptureController(AppHost host)
         catch (Exception error)
         {
             Log.Error($"{output} image failed", error);
-            Notice?.Invoke(output == OverlayOutput.Copy ? "Could not copy the image" : "Could not save the image",
+            Notice?.Invoke(output switch
+                           {
+                               OverlayOutput.Copy => "Could not copy the image",
+                               OverlayOutput.Save => "Could not save the image",
+                               _ => "Could not hand on the image",
+                           },
                            error.Message, null, true);
         }
     }
